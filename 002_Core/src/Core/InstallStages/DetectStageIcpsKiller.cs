@@ -9,11 +9,9 @@ using IDK.Core.ReturnCodes;
 using IDK.Core.Context;
 using WixToolset.BootstrapperApplicationApi;
 
-using CommonUtils;
 using CommonUtils.OsDebugLog;
 using WixInstaller.SystemInformation;
 
-using IDK.Core.Interfaces;
 using CommonIcpsKillerBa.Core.InstallStages.IcpsPnpUtilExecutor;
 using CommonIcpsKillerBa.Core.BurnVariables;
 

@@ -6,17 +6,12 @@ namespace CommonIcpsKillerBa.Core.BootstrapperApplication
     using System.Windows;
     using CommonIcpsKillerBa.Core.UI;
     using CommonUtils.OsDebugLog;
-    using CommonUtils.Utilities.Extensions;
     using IDK.Core.BootstrapperApplication;
     using IDK.Core.BurnVariables;
     using IDK.Core.BurnVariables.Context;
     using IDK.Core.Context;
-    using IDK.Core.Enums;
     using IDK.Core.LocalizationProviders;
-    using IDK.Core.PipelineActionProvider;
-    using IDK.Core.PipelineActions;
     using IDK.Core.Shared.Core.Models;
-    using IDK.Core.Shared.Service;
     using WixToolset.BootstrapperApplicationApi;
 
     public class ConnectivityBA : CoreBA

@@ -109,7 +109,7 @@ namespace CommonIcpsKillerBa.Core.BootstrapperApplication
 
         if ((ch == ' ' || ch == '\t') && false == quoted)
         {
-          string cmd = uninstallString.Substring(0, i);
+          string cmd = command.ToString();
           string args = uninstallString.Substring(i + 1).TrimStart();
           if (string.IsNullOrWhiteSpace(args))
           {

@@ -31,6 +31,17 @@ namespace CommonIcpsKillerBa.Tests
 
         public static RegistryKey LocalMachine => Registry.LocalMachine;
 
+        /// <summary>The Windows version that HKLM tells, as OsSystem reads it.</summary>
+        public static void SetWindowsVersion(int major, int minor, int build)
+        {
+            using (var key = LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            {
+                key.SetValue("CurrentMajorVersionNumber", major);
+                key.SetValue("CurrentMinorVersionNumber", minor);
+                key.SetValue("CurrentBuildNumber", build.ToString());
+            }
+        }
+
         /// <summary>Writes an executable script into a new folder whose name holds spaces.</summary>
         public static string WriteScript(string name, string body)
         {

@@ -2,6 +2,7 @@ namespace CommonIcpsKillerBa.Tests
 {
     using System;
     using System.IO;
+    using System.Reflection;
     using CommonIcpsKillerBa.Core.InstallStages;
     using CommonIcpsKillerBa.Core.InstallStages.IcpsPnpUtilExecutor;
     using CommonUtils.OsExecute;
@@ -114,6 +115,23 @@ namespace CommonIcpsKillerBa.Tests
 
             Assert.True(detectPackage.Cancel);
             Assert.Equal(BAReturnCode.InitializationFailed, stages.Model.ReturnCode);
+        }
+
+        [Fact]
+        public void DetectCompletePublishesTheTorritixEligibility()
+        {
+            // A Torritix consumer model, an Intel CPU and a Realtek Wi-Fi adapter: ICM mode only.
+            Assert.NotNull(SystemInformationFixture.Data);
+            var stages = new JoinedStages(LaunchAction.Install);
+            var stage = new DetectStageIcpsKiller(stages.Context);
+
+            // CheckIcpsEligibility, which shows WPF message boxes, reaches this check once the CSME bit is not set.
+            var checkTorritixEligibility = typeof(DetectStageIcpsKiller).GetMethod("CheckIcpsTorritixEligibility", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.Equal(BAReturnCode.Success, checkTorritixEligibility.Invoke(stage, null));
+            stage.DetectComplete(stages.Engine, new DetectCompleteEventArgs(0));
+
+            Assert.Equal(2, stages.Engine.GetVariableNumeric("IcpsInstallationMode"));
+            Assert.Equal(4, stages.Engine.GetVariableNumeric("IcpsEligibilityStatus"));
         }
 
         [Theory]

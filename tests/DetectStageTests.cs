@@ -61,7 +61,6 @@ namespace CommonIcpsKillerBa.Tests
 
             // Another package runs no pnputil, which would fail here, and leaves the variable alone.
             stages.Engine.SetVariableNumeric("ICPS_InstallDriverInstallerExe_Installed", 1);
-            ListDevices();
             Environment.SetEnvironmentVariable("PNPUTIL_DEVICES", Path.Combine(TestEnvironment.Folder, "no such file"));
             var otherPackage = new DetectPackageBeginEventArgs("ICPSExtensionDriver");
             stage.DetectPackageBegin(stages.Engine, otherPackage);
@@ -141,7 +140,7 @@ namespace CommonIcpsKillerBa.Tests
         {
             // The checks show WPF message boxes, which do not load here: reaching them would throw.
             var stages = new JoinedStages(action);
-            var detectBegin = new DetectBeginEventArgs(2);
+            var detectBegin = new DetectBeginEventArgs();
 
             new DetectStageIcpsKiller(stages.Context).DetectBegin(stages.Engine, detectBegin);
 

@@ -1,6 +1,6 @@
 // Stand-in for the Burn engine (a host program, not rebuilt): keeps the bundle's variables, compares versions, and
-// detects and plans the bundle's chain by raising the BA's events for each package. Apply installs nothing: it records
-// the planned state of each package.
+// detects and plans the bundle's chain by raising the BA's events for each package. Apply installs nothing: it writes
+// the planned state of each package to standard error.
 namespace WixToolset.BootstrapperApplicationApi
 {
     using System;
@@ -64,9 +64,6 @@ namespace WixToolset.BootstrapperApplicationApi
 
         public int ExitCode { get; private set; }
 
-        /// <summary>What the last apply would have done: each package's planned state.</summary>
-        public IReadOnlyDictionary<string, RequestState> Applied { get; private set; } = new Dictionary<string, RequestState>();
-
         public bool ContainsVariable(string name) => _variables.ContainsKey(name);
 
         public long GetVariableNumeric(string name) => Convert.ToInt64(Variable(name));
@@ -99,7 +96,7 @@ namespace WixToolset.BootstrapperApplicationApi
 
         public void Detect()
         {
-            var begin = new DetectBeginEventArgs(_chain.Count);
+            var begin = new DetectBeginEventArgs();
             Application.OnDetectBegin(begin);
             int status = begin.Cancel ? E_USER_CANCELLED : 0;
 
@@ -139,7 +136,6 @@ namespace WixToolset.BootstrapperApplicationApi
 
         public void Apply(IntPtr hwndParent)
         {
-            Applied = new Dictionary<string, RequestState>(_planned);
             foreach (var planned in _planned)
             {
                 Console.Error.WriteLine($"Burn stand-in: apply {planned.Key} -> {planned.Value}");

@@ -22,12 +22,6 @@ namespace WixToolset.BootstrapperApplicationApi
 
     public class DetectBeginEventArgs : CancellableEventArgs
     {
-        public DetectBeginEventArgs(int packageCount)
-        {
-            PackageCount = packageCount;
-        }
-
-        public int PackageCount { get; }
     }
 
     public class DetectPackageBeginEventArgs : CancellableEventArgs

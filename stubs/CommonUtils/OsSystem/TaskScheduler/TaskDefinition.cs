@@ -42,7 +42,8 @@ namespace CommonUtils.OsSystem.TaskScheduler.Actions
 
 namespace CommonUtils.OsSystem.TaskScheduler.Triggers
 {
-    /// <summary>Starts the task when a user logs on.</summary>
+    /// <summary>Starts the task when a user logs on. schtasks /SC ONLOGON has no user of its own: it starts the task at
+    /// any logon, and <see cref="User"/> is not handed on.</summary>
     public class LogonTrigger
     {
         public string User { get; set; }

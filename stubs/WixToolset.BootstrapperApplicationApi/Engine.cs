@@ -123,7 +123,7 @@ namespace WixToolset.BootstrapperApplicationApi
             Application.OnPlanBegin(begin);
             int status = begin.Cancel ? E_USER_CANCELLED : 0;
 
-            foreach (var package in _chain.TakeWhile(_ => status == 0))
+            foreach (var package in begin.Cancel ? Enumerable.Empty<ChainPackage>() : _chain)
             {
                 // Burn caches what it installs: an installed package is a cached one.
                 var args = new PlanPackageBeginEventArgs(package.Id, Recommend(action, package.Installed), package.Installed);

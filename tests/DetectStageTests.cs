@@ -29,6 +29,7 @@ namespace CommonIcpsKillerBa.Tests
         {
             Environment.SetEnvironmentVariable("PATH", _path);
             Environment.SetEnvironmentVariable("PNPUTIL_DEVICES", null);
+            Environment.SetEnvironmentVariable("ICPS_ENABLED", null);
         }
 
         private static void ListDevices(params string[] devices)
@@ -114,6 +115,25 @@ namespace CommonIcpsKillerBa.Tests
 
             Assert.True(detectPackage.Cancel);
             Assert.Equal(BAReturnCode.InitializationFailed, stages.Model.ReturnCode);
+        }
+
+        [Fact]
+        public void CsmeBitMakesTheMachineEligibleForFullIcps()
+        {
+            var stages = new JoinedStages(LaunchAction.Install);
+            var stage = new DetectStageIcpsKiller(stages.Context);
+
+            // CheckIcpsEligibility, which shows WPF message boxes, checks the CSME bit first.
+            var checkCsmeBit = typeof(DetectStageIcpsKiller).GetMethod("CheckIcpsCsmeBit", BindingFlags.Instance | BindingFlags.NonPublic);
+            Environment.SetEnvironmentVariable("ICPS_ENABLED", "1");
+            Assert.Equal(BAReturnCode.Success, checkCsmeBit.Invoke(stage, null));
+            stage.DetectComplete(stages.Engine, new DetectCompleteEventArgs(0));
+
+            Assert.Equal(1, stages.Engine.GetVariableNumeric("IcpsInstallationMode"));
+            Assert.Equal(1, stages.Engine.GetVariableNumeric("IcpsEligibilityStatus"));
+
+            Environment.SetEnvironmentVariable("ICPS_ENABLED", null);
+            Assert.Equal(BAReturnCode.NotEligibleMachine, checkCsmeBit.Invoke(stage, null));
         }
 
         [Fact]

@@ -61,6 +61,7 @@ namespace CommonIcpsKillerBa.Tests
 
         [Theory]
         [InlineData(UNINSTALL_KEY, @"C:\Program Files\IntelConnectivityTorritix\Setup.exe", @"C:\Program Files\IntelConnectivityTorritix\Setup.exe /x /s /v""/qn""")]
+        [InlineData(UNINSTALL_KEY, @"""C:\Program Files\IntelConnectivityTorritix\Setup.exe""", @"""C:\Program Files\IntelConnectivityTorritix\Setup.exe"" /x /s /v""/qn""")]
         [InlineData(WOW_UNINSTALL_KEY, @"""C:\Program Files (x86)\IntelConnectivityTorritix\Setup.exe"" /X /qn", @"""C:\Program Files (x86)\IntelConnectivityTorritix\Setup.exe"" /X /qn /s")]
         [InlineData(WOW_UNINSTALL_KEY, "MsiExec.exe /X{5B4C6F3E-1D2A-4B8C-9E7F-0A1B2C3D4E5F}", "MsiExec.exe /X{5B4C6F3E-1D2A-4B8C-9E7F-0A1B2C3D4E5F} /quiet /norestart")]
         public void LegacyTorritixInstallerIsFoundWithAQuietCommand(string uninstallKey, string uninstallString, string expectedQuietUninstallString)

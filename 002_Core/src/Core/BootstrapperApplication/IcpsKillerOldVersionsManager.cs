@@ -257,7 +257,7 @@ namespace CommonIcpsKillerBa.Core.BootstrapperApplication
                       // Add uninstall and silent flags
                       quietUninstallCommand = uninstallCommand;
                       if (quietUninstallCommand.IndexOf("/x", StringComparison.OrdinalIgnoreCase) < 0)
-                        quietUninstallCommand = quietUninstallCommand.Replace(".exe", ".exe /x");
+                        quietUninstallCommand = System.Text.RegularExpressions.Regex.Replace(quietUninstallCommand, @"\.exe""?", "$0 /x");
                       if (quietUninstallCommand.IndexOf("/s", StringComparison.OrdinalIgnoreCase) < 0)
                         quietUninstallCommand += " /s";
                       if (quietUninstallCommand.IndexOf("/v\"", StringComparison.OrdinalIgnoreCase) < 0 &&

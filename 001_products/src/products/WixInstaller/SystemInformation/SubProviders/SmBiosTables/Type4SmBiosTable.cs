@@ -1,12 +1,14 @@
 namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
 {
-    using system = global::System;
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
     using CommonUtils.OsDebugLog;
 
     /// <see cref="https://www.dmtf.org/dsp/DSP0134" />
     public class Type4SmBiosTable : BaseSmBiosTable
     {
-        [system.Flags]
+        [Flags]
         public enum STATUS : byte
         {
             CPU_SOCKET_POPULATED = 0x40,
@@ -346,7 +348,7 @@ namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
 	        SOCKET_BGA5773 = 0x48,
         }
 
-        [system.Flags]
+        [Flags]
         public enum PROCESSOR_CHARACTERISTICS : uint
         {
             ARM64_SOC_ID = 0x200,
@@ -431,7 +433,7 @@ namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
                     };
                 }
 
-                var voltages = new system::Collections.Generic.List<double>();
+                var voltages = new List<double>();
                 if ((VoltageCode & 4) != 0)
                 {
                     voltages.Add(2.9);
@@ -506,7 +508,7 @@ namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
         /// <see cref="https://www.dmtf.org/sites/default/files/standards/documents/DSP0134_3.8.0.pdf" />
         protected override bool ParseRawData()
         {
-            using (var stream = new system::IO.MemoryStream(RawData))
+            using (var stream = new MemoryStream(RawData))
             {
                 // Socket Designation
                 if (!ParseString(stream, out var socketDesignation))

@@ -79,7 +79,7 @@ namespace CommonIcpsKillerBa.Core.InstallStages
                     }
                     break;
                 case LaunchAction.Uninstall:
-                    if ((package is InfPackage && !(package as InfPackage).UninstallEnabled) || !cached)
+                    if ((package is InfPackage infPackage && !infPackage.UninstallEnabled) || !cached)
                     {
                         overridingState = RequestState.None;
                     }

@@ -60,8 +60,7 @@ namespace WixInstaller.SystemInformation.SubProviders
 				uint basemodel = (eax >> 4) & 0xF;
 				if (basefamily == 0x6 || basefamily == 0xF)
 				{
-					uint model = (uint)(((eax & 0xF0000) >> 12) | basemodel);
-					return model;
+					return ((eax & 0xF0000) >> 12) | basemodel;
 				}
 				else
 				{

@@ -483,15 +483,15 @@ namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
 
         public byte? CoreCount1 { get; private set; }
 
-        public uint? CoreCount => CoreCount1 == 0xFF ? CoreCount2 : (uint?)CoreCount1;
+        public uint? CoreCount => CoreCount1 == 0xFF ? CoreCount2 : CoreCount1;
 
         public byte? CoreEnabled1 { get; private set; }
 
-        public uint? CoreEnabled => CoreEnabled1 == 0xFF ? CoreEnabled2 : (uint?)CoreEnabled1;
+        public uint? CoreEnabled => CoreEnabled1 == 0xFF ? CoreEnabled2 : CoreEnabled1;
 
         public byte? ThreadCount1 { get; private set; }
 
-        public uint? ThreadCount => ThreadCount1 == 0xFF ? ThreadCount2 : (uint?)ThreadCount1;
+        public uint? ThreadCount => ThreadCount1 == 0xFF ? ThreadCount2 : ThreadCount1;
 
         public uint? ProcessorCharacteristics { get; private set; }
 

@@ -100,7 +100,7 @@ namespace WixInstaller.SystemInformation.SubProviders
 			}
 
 			// vPro check
-			bool isVPro = (_type131Table?.CsmePlatformCapabilities?[0] & (1u << 3)) == (1u << 3); // bit #3 Set when the system is vpro
+			bool isVPro = (_type131Table?.CsmePlatformCapabilities?[0] & (uint)Type131SmBiosTable.CSME_PLATFORM_CAPABILITIES.INTEL_AMT) == (uint)Type131SmBiosTable.CSME_PLATFORM_CAPABILITIES.INTEL_AMT; // bit #3 Set when the system is vpro
 			if (isVPro)
 			{
 				Logger.Instance.Log(LogLevel.Info, "SysInfo: System is vPro");

@@ -96,8 +96,8 @@ namespace CommonIcpsKillerBa.Core.InstallStages
 
             // Get the OS version
             Version osVersion = _osSystem.GetOSVersion();
-            bool checkOsversion = osVersion < _installerModel.Bundle.MinSupportedOsVersion || !(IsWindows10_20H1_OrLater(osVersion) || IsWindows11_22H2_OrLater(osVersion));
-            if (checkOsversion)
+            bool isOsVersionUnsupported = osVersion < _installerModel.Bundle.MinSupportedOsVersion || !(IsWindows10_20H1_OrLater(osVersion) || IsWindows11_22H2_OrLater(osVersion));
+            if (isOsVersionUnsupported)
             {
                 Logger.Instance.Log(LogLevel.ERROR, $"Current OS version ({osVersion}) is not supported." +
                         $" Supported versions are Windows 10 20H1 or later and Windows 11 22H2 or later.");
@@ -299,12 +299,10 @@ namespace CommonIcpsKillerBa.Core.InstallStages
 
             //Check by machine brands (currently Torritix -> ICPS can run on Torritix machines)
             BAReturnCode torritixMachineEligibilityCheckResult = CheckIcpsTorritixEligibility();
+            if (torritixMachineEligibilityCheckResult == BAReturnCode.Success)
             {
-                if (torritixMachineEligibilityCheckResult == BAReturnCode.Success)
-                {
-                    Logger.Instance.Log(LogLevel.INFO, "MACHINE IS ELIGIBLE FOR ICPS because it is a supported Torritix System");
-                    return BAReturnCode.Success;
-                }
+                Logger.Instance.Log(LogLevel.INFO, "MACHINE IS ELIGIBLE FOR ICPS because it is a supported Torritix System");
+                return BAReturnCode.Success;
             }
 
             Logger.Instance.Log(LogLevel.ERROR, $"MACHINE IS NOT ELIGIBLE FOR ICPS");

@@ -116,7 +116,7 @@ namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
             catch (Exception e)
             {
                 Logger.Instance.Log(LogLevel.ERROR, string.Format("Error: Failed to convert UTF-8 string from buffer: [{0}]. Exception: {1}",
-                    dumpByteArrayAsHex(bytes), e)); ;
+                    dumpByteArrayAsHex(bytes), e));
                 return "";
             }
         }

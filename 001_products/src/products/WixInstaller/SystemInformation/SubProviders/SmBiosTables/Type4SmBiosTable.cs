@@ -393,10 +393,6 @@ namespace WixInstaller.SystemInformation.SubProviders.SmBiosTables
                     }
                     return (PROCESSOR_FAMILY)ProcessorFamily2.Value;
                 }
-                if (!ProcessorFamily1.HasValue)
-                {
-                    return null;
-                }
                 return (PROCESSOR_FAMILY)ProcessorFamily1.Value;
             }
         }

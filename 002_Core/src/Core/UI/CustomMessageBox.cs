@@ -68,23 +68,23 @@ namespace CommonIcpsKillerBa.Core.UI
             {
                 case MessageBoxButton.OK:
                     OkButton.Visibility = Visibility.Visible;
-                    OkButton.Focus();
+                    Loaded += (s, e) => OkButton.Focus();
                     break;
                 case MessageBoxButton.OKCancel:
                     OkButton.Visibility = Visibility.Visible;
                     CancelButton.Visibility = Visibility.Visible;
-                    OkButton.Focus();
+                    Loaded += (s, e) => OkButton.Focus();
                     break;
                 case MessageBoxButton.YesNo:
                     YesButton.Visibility = Visibility.Visible;
                     NoButton.Visibility = Visibility.Visible;
-                    YesButton.Focus();
+                    Loaded += (s, e) => YesButton.Focus();
                     break;
                 case MessageBoxButton.YesNoCancel:
                     YesButton.Visibility = Visibility.Visible;
                     NoButton.Visibility = Visibility.Visible;
                     CancelButton.Visibility = Visibility.Visible;
-                    YesButton.Focus();
+                    Loaded += (s, e) => YesButton.Focus();
                     break;
             }
         }
